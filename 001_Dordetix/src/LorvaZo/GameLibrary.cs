@@ -105,7 +105,7 @@ public sealed class GameLibrary(Settings settings, IInstalledPrograms? programs 
             var download = game.WindowsDownload;
             var s = new GameState { Game = game, Installed = installed, Latest = download };
             if (installed is null)
-                s.Status = download is not null ? InstallStatus.Available
+                s.Status = download is not null ? InstallStatus.NotInstalled
                     : game.HasWeb ? InstallStatus.WebOnly : InstallStatus.NotAvailable;
             else
             {
