@@ -178,7 +178,7 @@ internal static class Capture
                     var item = Svc.Downloads.For("demo");
                     // Wait until the download is past 25 percent so the shot shows real progress
                     // instead of an empty bar. After 20 seconds the shot is taken anyway.
-                    return item is not null && item.Status == DownloadStatus.Working && item.Percent > 25;
+                    return item is not null && item.Status == DownloadStatus.Downloading && item.Percent > 25;
                 }, 20);
                 await Shot("06-descargando", 200);
 
@@ -274,7 +274,7 @@ internal static class Capture
             var friend = Svc.Social.State.Friends.OrderByDescending(f => f.Unread).FirstOrDefault();
             if (friend is not null)
             {
-                _window.Social.OpenChat(friend.Id);
+                _window.Social.OpenChat(friend.Id, false);
                 await Task.Delay(1200);
                 await Svc.Social.SendAsync(friend.Id, "¿Entrás a la llamada?");
                 await Shot("14-chat", 3200);

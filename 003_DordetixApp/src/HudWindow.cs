@@ -178,7 +178,7 @@ namespace Dordetix.App
                 string state = (p.Speaking ? "h" : "-") + (p.Muted ? "m" : "-") + (p.Connected ? "c" : "-");
                 if (state == row.State) continue;
                 row.State = state;
-                row.Face.Child = Ui.Avatar(p.IsSelf ? (Svc.Account.User?.Name ?? p.Name) : p.Name, 30, speaking: p.Speaking, muted: p.Muted);
+                row.Face.Child = Ui.Avatar(p.IsSelf ? (Svc.Account.User?.Name ?? p.Name) : p.Name, 30, speaking: p.Speaking, micOff: p.Muted);
                 row.Name.Foreground = Ui.Brush(p.Speaking ? "Text" : "TextSoft");
                 row.Name.FontWeight = p.Speaking ? FontWeights.Bold : FontWeights.SemiBold;
                 row.Root.Opacity = p.Connected ? 1 : 0.45;
@@ -202,7 +202,7 @@ namespace Dordetix.App
             _buttons.Children.Add(Ui.M(Ui.IconButton(snap.Deafened ? "\uE74F" : "\uE767", snap.Deafened ? "Volver a escuchar" : "Dejar de escuchar", () => { Svc.Voice.SetDeafened(!Svc.Voice.Deafened); }, 40, snap.Deafened ? "Btn.Danger" : "Btn.Ghost"), 6, 0, 0, 0));
             _buttons.Children.Add(Ui.M(Ui.IconButton("\uE8A7", "Abrir LorvaZo", () => { SetInteractive(false); ((MainWindow)Application.Current.MainWindow).BringToFront(); }, 40, "Btn.Ghost"), 6, 0, 0, 0));
             // Return the game to the front before the call stops.
-            var leave = Ui.Button("Salir de la llamada", "Btn.Danger", () => Ui.Run(async () => { SetInteractive(false); await Svc.Voice.StopAsync(); }), icon: "\uE778", foreground: null);
+            var leave = Ui.Button("Salir de la llamada", "Btn.Danger", () => Ui.Run(async () => { SetInteractive(false); await Svc.Voice.StopAsync(); }), icon: "\uE778");
             leave.Height = 40;
             leave.FontSize = 13;
             leave.Padding = new Thickness(12, 0, 14, 0);

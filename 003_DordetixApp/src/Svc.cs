@@ -245,7 +245,7 @@ internal static class Svc
         {
             case InstallStatus.Installed: Play(state); break;
             case InstallStatus.NotInstalled or InstallStatus.UpdateAvailable: Install(state); break;
-            case InstallStatus.Web: await PlayWebAsync(state.Game); break;
+            case InstallStatus.WebOnly: await PlayWebAsync(state.Game); break;
         }
     }
 
@@ -317,7 +317,7 @@ internal static class Svc
         catch (HubException e) when (e.Status == 409)
         {
             // Otro equipo ya tenía la llamada: la toma este.
-            await Voice.StartAsync(lobby.Id, takeOver: true);
+            await Voice.StartAsync(lobby.Id, replace: true);
             Toast("La llamada pasó a este equipo.");
         }
         Social.Attentive = true;

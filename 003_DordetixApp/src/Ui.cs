@@ -28,11 +28,11 @@ internal static class Ui
     }
 
     /// <summary>
-    /// async void entry point for UI handlers, so no exception may escape. Cancellation is silent.
+    /// Entry point for UI handlers, so no exception may escape. Cancellation is silent.
     /// HubException and InvalidOperationException show their own message; anything else is logged
     /// and shown as a generic error.
     /// </summary>
-    public static async void Run(Func<Task> action)
+    public static async Task Run(Func<Task> action)
     {
         try { await action(); }
         catch (OperationCanceledException) { }
