@@ -1,5 +1,6 @@
 using Dordetix.Api;
 using Dordetix.Hub;
+using Dordetix.Social;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
@@ -51,6 +52,18 @@ public sealed class HubFixture : IAsyncLifetime
         var account = new Account(hub);
         await account.LoginAsync().WaitAsync(TimeSpan.FromSeconds(20));
         return (hub, account);
+    }
+
+    /// <summary>Ana y Beto, ya amigos, cada uno con su sesión y su parte social.</summary>
+    public static async Task<(HubClient HubA, SocialService A, Profile Ana, HubClient HubB, SocialService B, Profile Beto)> FriendsAsync()
+    {
+        var (hubA, ana) = await SignInAsync("Ana");
+        var (hubB, beto) = await SignInAsync("Beto");
+        var a = new SocialService(hubA);
+        var b = new SocialService(hubB);
+        await a.RequestFriendAsync(beto.User!.Id);
+        await b.RespondFriendAsync(ana.User!.Id, accept: true);
+        return (hubA, a, ana.User, hubB, b, beto.User);
     }
 
     public static async Task Until(Func<bool> done, int seconds = 20)

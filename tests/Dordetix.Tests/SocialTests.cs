@@ -42,23 +42,18 @@ public sealed class SocialTests
     [Fact]
     public async Task ChatWithAFriendAndInALobby()
     {
-        var (hubA, ana) = await HubFixture.SignInAsync("Ana");
-        var (hubB, beto) = await HubFixture.SignInAsync("Beto");
-        var a = new SocialService(hubA);
-        var b = new SocialService(hubB);
-        await a.RequestFriendAsync(beto.User!.Id);
-        await b.RespondFriendAsync(ana.User!.Id, accept: true);
+        var (_, a, ana, _, b, beto) = await HubFixture.FriendsAsync();
 
-        await a.SendAsync(beto.User.Id, " Hola ");
+        await a.SendAsync(beto.Id, " Hola ");
         await b.RefreshAsync();
-        Assert.Equal(1, Find(b, ana.User.Id)!.Unread);
-        var message = Assert.Single(await b.MessagesAsync(ana.User.Id));
-        Assert.Equal(("Hola", ana.User.Id), (message.Body, message.Sender));
-        await b.MarkReadAsync(ana.User.Id, message.Id);
+        Assert.Equal(1, Find(b, ana.Id)!.Unread);
+        var message = Assert.Single(await b.MessagesAsync(ana.Id));
+        Assert.Equal(("Hola", ana.Id), (message.Body, message.Sender));
+        await b.MarkReadAsync(ana.Id, message.Id);
         await b.RefreshAsync();
-        Assert.Equal(0, Find(b, ana.User.Id)!.Unread);
+        Assert.Equal(0, Find(b, ana.Id)!.Unread);
 
-        await a.CreateLobbyAsync("Noche", "argenverso", [beto.User.Id]);
+        await a.CreateLobbyAsync("Noche", "argenverso", [beto.Id]);
         var lobby = a.State.Lobby!;
         Assert.True(Text.IsSecret(lobby.Id));
         await b.RefreshAsync();

@@ -1,5 +1,4 @@
 using Dordetix.Api;
-using Dordetix.Social;
 using Dordetix.Voice;
 using Xunit;
 
@@ -26,13 +25,8 @@ public sealed class VoiceCallTests
     [Fact]
     public async Task TwoPlayersHearEachOtherMuteTakeOverAndLeave()
     {
-        var (hubA, ana) = await HubFixture.SignInAsync("Ana");
-        var (hubB, beto) = await HubFixture.SignInAsync("Beto");
-        var a = new SocialService(hubA);
-        var b = new SocialService(hubB);
-        await a.RequestFriendAsync(beto.User!.Id);
-        await b.RespondFriendAsync(ana.User!.Id, accept: true);
-        await a.CreateLobbyAsync("Voz", "afterhorde", [beto.User.Id]);
+        var (hubA, a, ana, hubB, b, beto) = await HubFixture.FriendsAsync();
+        await a.CreateLobbyAsync("Voz", "afterhorde", [beto.Id]);
         await b.RespondInviteAsync(a.State.Lobby!.Id, accept: true);
         var lobby = b.State.Lobby!.Id;
         Player anaPlayer = new(hubA), betoPlayer = new(hubB);
@@ -45,7 +39,7 @@ public sealed class VoiceCallTests
         await HubFixture.Until(() => Level(anaPlayer.Speaker) > -30 && Level(betoPlayer.Speaker) > -30);
 
         callA.SetMuted(true);
-        await HubFixture.Until(() => callB.Snapshot().Peers.Any(p => p.UserId == ana.User.Id && p.Muted));
+        await HubFixture.Until(() => callB.Snapshot().Peers.Any(p => p.UserId == ana.Id && p.Muted));
         await HubFixture.Until(() => Level(betoPlayer.Speaker) < -60);
 
         // La misma persona desde otro equipo: el hub la frena hasta que pide quedarse con la llamada.
