@@ -26,6 +26,9 @@ public sealed class DownloadTests(HubFixture hub)
             var offline = await new CatalogService(new HubClient()).LoadAsync();
             Assert.True(offline.Offline);
             Assert.Equal(catalog.Games.Select(g => g.Id), offline.Games.Select(g => g.Id));
+            // Una caché que no es JSON cuenta como si no estuviera.
+            File.WriteAllText(AppPaths.CatalogCacheFile, "{ roto");
+            Assert.Empty((await new CatalogService(new HubClient()).LoadAsync()).Games);
         }
         finally { HubFixture.Point(hub.Url); }
     }
