@@ -15,19 +15,21 @@ public static class HubServer
     /// The hub, ready to start, with its files in <paramref name="dataDir"/>. It listens on
     /// <paramref name="url"/> unless <paramref name="args"/> holds <c>--urls</c>. After
     /// <c>StartAsync</c>, <c>app.Urls</c> holds the bound address (port 0 becomes a real port).
+    /// With <c>--qa</c> in <paramref name="args"/> it runs in QA mode (<see cref="Qa"/>).
     /// </summary>
     public static WebApplication Create(string dataDir, string url = "http://127.0.0.1:0", string[]? args = null)
     {
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping);
-        var command = new ConfigurationBuilder().AddCommandLine(args ?? []).Build();
+        var qa = args?.Contains("--qa") == true;
+        var command = new ConfigurationBuilder().AddCommandLine(args?.Where(a => a != "--qa").ToArray() ?? []).Build();
         builder.WebHost.UseUrls(command["urls"] ?? url);
         var app = builder.Build();
         var files = new Catalogue(Path.GetFullPath(dataDir));
         files.Prepare();
         var s = new HubState();
-        MapAccount(app, s);
+        MapAccount(app, s, qa);
         MapFiles(app, s, files);
         Social.Map(app, s);
         Voice.Map(app, s);
@@ -102,18 +104,22 @@ public static class HubServer
             status);
     }
 
-    static void MapAccount(WebApplication app, HubState s)
+    static void MapAccount(WebApplication app, HubState s, bool qa)
     {
         const string Gone = "Ese código no existe o se venció. Volvé a LorvaZo y probá de nuevo.";
 
-        app.MapPost("/auth/start", (HttpRequest r) =>
+        app.MapPost("/auth/start", async (HttpRequest r) =>
         {
+            var body = qa ? await ReadBody(r) ?? new JsonObject() : null;
             lock (s.Gate)
             {
                 foreach (var old in s.SignIns.Where(x => x.Value.Expires < DateTime.UtcNow).Select(x => x.Key).ToList())
                     s.SignIns.Remove(old);
                 var code = RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZ23456789", 8).Insert(4, "-");
-                s.SignIns[code] = new SignIn(DateTime.UtcNow.AddMinutes(10));
+                var signIn = new SignIn(DateTime.UtcNow.AddMinutes(10));
+                if (body != null && (signIn.PlayerId = Qa.Confirm(s, body)?.Id) == null)
+                    return Err(404, "No encontramos a " + Str(body, "nombre") + " en el lobby «" + Str(body, "lobby") + "».");
+                s.SignIns[code] = signIn;
                 return Results.Json(new { code, url = HubUrl(r) + "/entrar?codigo=" + code });
             }
         });
@@ -142,6 +148,7 @@ public static class HubServer
 
         app.MapGet("/entrar", (string? codigo) =>
         {
+            if (qa) return Page("Modo QA", "<p>El hub de prueba ya confirmó el ingreso. Podés volver a LorvaZo.</p>");
             lock (s.Gate)
                 return codigo != null && s.SignIns.TryGetValue(codigo, out var signIn) && signIn.Expires > DateTime.UtcNow && signIn.PlayerId == null
                     ? SignInPage(codigo)

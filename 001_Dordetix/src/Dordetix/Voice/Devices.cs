@@ -18,8 +18,8 @@ public interface ISpeaker : IDisposable
     void Start(Action<float[], int> render, Action<Exception> failed);
 }
 
-/// <summary>The --qa-audio microphone: a steady 440 Hz tone, 20 ms at a time, in real time.</summary>
-public sealed class ToneMic : IMicrophone
+/// <summary>The --qa-audio microphone: a steady tone (440 Hz unless told), 20 ms at a time, in real time.</summary>
+public sealed class ToneMic(double hz = 440) : IMicrophone
 {
     readonly float[] _frame = new float[AudioEngine.FrameSamples];
     double _phase;
@@ -32,7 +32,7 @@ public sealed class ToneMic : IMicrophone
             for (int i = 0; i < _frame.Length; i++)
             {
                 _frame[i] = (float)(0.3 * Math.Sin(_phase));
-                _phase += 2 * Math.PI * 440 / AudioEngine.SampleRate;
+                _phase += 2 * Math.PI * hz / AudioEngine.SampleRate;
             }
             _phase %= 2 * Math.PI;
             captured(_frame, _frame.Length);
