@@ -254,6 +254,7 @@ public sealed class GameLibrary(Settings settings, IInstalledPrograms? programs 
                 try { if (!p.HasExited) return true; }
                 catch { /* Ya no se sabe de él. */ }
                 _running.Remove(state.Game.Id);
+                p.Dispose();
             }
         }
         if (state.Installed is null) return false;
@@ -306,7 +307,11 @@ public sealed class GameLibrary(Settings settings, IInstalledPrograms? programs 
             UseShellExecute = true
         });
         if (p is not null)
-            lock (_running) _running[state.Game.Id] = p;
+            lock (_running)
+            {
+                if (_running.Remove(state.Game.Id, out var previous)) previous.Dispose();
+                _running[state.Game.Id] = p;
+            }
         state.Running = true;
         Changed?.Invoke();
     }

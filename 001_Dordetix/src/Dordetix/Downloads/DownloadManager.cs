@@ -170,6 +170,9 @@ public sealed class DownloadManager
         // A new token source per run, so a cancellation from an earlier pause does not carry over
         // into a resume.
         item.Cancel = new CancellationTokenSource();
+        // A pause or removal that came after the pump picked this item, but before this source
+        // existed, cancelled the old one; it still stops this run.
+        if (item.PauseRequested) item.Cancel.Cancel();
         var ct = item.Cancel.Token;
         try {
             var file = await DownloadAsync(item, ct).ConfigureAwait(false);
@@ -190,7 +193,7 @@ public sealed class DownloadManager
                 await _library.InstallAsync(item.Game, item.Artifact, file, (percent, message) => {
                     item.InstallPercent = percent;
                     item.Message = message;
-                    long now = Environment.TickCount;
+                    long now = Environment.TickCount64;
                     // Progress callbacks can arrive very often; listeners are notified at most
                     // about every 200 ms.
                     if (now - last > 200) { last = now; Changed?.Invoke(); }

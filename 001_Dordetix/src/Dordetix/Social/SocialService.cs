@@ -64,10 +64,10 @@ namespace Dordetix.Social
                         {
                             // Posts when the game changes or at least every 30 seconds, so the
                             // server keeps seeing the owner as present while nothing changes.
-                            if (published != PlayingGame || Environment.TickCount - lastPresence > 30000)
+                            if (published != PlayingGame || Environment.TickCount64 - lastPresence > 30000)
                             {
                                 published = PlayingGame;
-                                lastPresence = Environment.TickCount;
+                                lastPresence = Environment.TickCount64;
                                 await _hub.PostAsync("social/presence", new { game = PlayingGame }, auth: true, ct: ct).ConfigureAwait(false);
                             }
                             await RefreshAsync(ct).ConfigureAwait(false);

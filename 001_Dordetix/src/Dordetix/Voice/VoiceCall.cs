@@ -130,10 +130,14 @@ public sealed class VoiceCall : IDisposable
         }
         catch
         {
-            try { audio?.Dispose(); } catch { }
-            // The server is told to release the peer only if the join never went live; once
-            // Active, StopAsync owns that leave.
-            if (mine != null && !Active) await LeaveQuietly(mine).ConfigureAwait(false);
+            // Once this join has published its peer, StopAsync tears that call down; before that,
+            // it releases its own engine and peer, even while another join holds the active call.
+            if (mine != null && _peer == mine) await StopAsync().ConfigureAwait(false);
+            else
+            {
+                try { audio?.Dispose(); } catch { }
+                if (mine != null) await LeaveQuietly(mine).ConfigureAwait(false);
+            }
             // The message is reset only when no newer attempt has taken over and nothing is
             // active, so a later attempt's status stays visible.
             if (generation == _generation && !Active) SetMessage("Fuera de llamada");
