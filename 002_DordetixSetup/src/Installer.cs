@@ -245,7 +245,7 @@ namespace Dordetix.Setup
             // A bare drive like "C:" turns into "C:\" so that Combine below gives "C:\LorvaZo
             // Launcher" and not a drive-relative path.
             if (picked.Length <= 3)
-                picked = Path.GetPathRoot(picked) ?? picked;
+                picked = Path.GetPathRoot(picked + "\\") ?? picked;
 
             var sameFolder = string.Equals(Path.GetFileName(picked), Places.AppFolder, StringComparison.OrdinalIgnoreCase) ||
                              File.Exists(Path.Combine(picked, Places.ExeName));
