@@ -26,6 +26,8 @@ internal static class Capture
     /// Bot processes are shared by both runs and killed at exit. Entries are never removed.
     /// </summary>
     static readonly List<Process> Bots = new();
+    /// <summary>The on-screen run's test game, so it is killed even when the script throws.</summary>
+    static Process? _game;
 
     public static bool Active { get; private set; }
 
@@ -216,7 +218,8 @@ internal static class Capture
                 var tone = 500;
                 foreach (var member in lobby.Members.Where(m => m.Id != Svc.Social.State.Me.Id).Take(3))
                 {
-                    Bots.Add(Process.Start(new ProcessStartInfo(bot, $"voz-bot --hub={AppPaths.HubUrl} --nombre={member.Name} \"--lobby={lobby.Name}\" --tono={tone} --segundos=90")
+                    Bots.Add(Process.Start(new ProcessStartInfo(bot,
+                        new[] { "voz-bot", $"--hub={AppPaths.HubUrl}", $"--nombre={member.Name}", $"--lobby={lobby.Name}", $"--tono={tone}", "--segundos=90" })
                     { UseShellExecute = false, CreateNoWindow = true })!);
                     // Each bot gets its own tone, 140 apart: 500, 640 and 780 for the three bots
                     // at most.
@@ -352,6 +355,7 @@ internal static class Capture
             Log.Error("Prueba en pantalla", e);
             File.WriteAllText(Path.Combine(_dir, "ERROR.txt"), e.ToString());
             _failed++;
+            game = _game;
         }
         // The game is stopped here rather than in the script, so it also ends when a check throws
         // halfway.
@@ -379,13 +383,14 @@ internal static class Capture
         var demo = Program.Arg("qa-juego") ?? "";
 
         var tone = 500;
-        foreach (var member in lobby.Members.Where(m => m.Id != Svc.Social.State.Me.Id).Take(3))
-        {
-            Bots.Add(Process.Start(new ProcessStartInfo(bot,
-                $"voz-bot --hub={AppPaths.HubUrl} --nombre={member.Name} \"--lobby={lobby.Name}\" --tono={tone} --segundos=90")
-            { UseShellExecute = false, CreateNoWindow = true })!);
-            tone += 140;
-        }
+        if (bot.Length > 0)
+            foreach (var member in lobby.Members.Where(m => m.Id != Svc.Social.State.Me.Id).Take(3))
+            {
+                Bots.Add(Process.Start(new ProcessStartInfo(bot,
+                    new[] { "voz-bot", $"--hub={AppPaths.HubUrl}", $"--nombre={member.Name}", $"--lobby={lobby.Name}", $"--tono={tone}", "--segundos=90" })
+                { UseShellExecute = false, CreateNoWindow = true })!);
+                tone += 140;
+            }
 
         await Svc.JoinCallAsync();
         // This is the same threshold as the capture run, but here a timeout is recorded as a
@@ -408,7 +413,7 @@ internal static class Capture
         string what;
         if (demo.Length > 0)
         {
-            game = Process.Start(new ProcessStartInfo(demo, "--segundos=45") { UseShellExecute = false })!;
+            game = _game = Process.Start(new ProcessStartInfo(demo, "--segundos=45") { UseShellExecute = false })!;
             // Refresh is needed because Process caches MainWindowHandle. Without it the loop would
             // keep seeing the first value, which is zero.
             await Until(() => { game.Refresh(); return game.MainWindowHandle != IntPtr.Zero; }, 12);

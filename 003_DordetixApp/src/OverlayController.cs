@@ -56,9 +56,9 @@ namespace Dordetix.App
                     case "ctrl": mods |= 0x0002; break;
                     case "shift": mods |= 0x0004; break;
                     case "alt": mods |= 0x0001; break;
-                    // Any other part is parsed as a Key; if none parses, key stays None and
-                    // nothing is registered.
-                    default: Enum.TryParse(p, true, out key); break;
+                    // Any other part is parsed as a Key (a bare digit as its D0-D9 key); if none
+                    // parses, key stays None and nothing is registered.
+                    default: Enum.TryParse(p.Length == 1 && char.IsDigit(p[0]) ? "D" + p : p, true, out key); break;
                 }
             }
             return key != Key.None && Native.RegisterHotKey(_handle, id, mods, (uint)KeyInterop.VirtualKeyFromKey(key));

@@ -615,6 +615,10 @@ internal sealed class SocialPanel : Border
                 {
                     await Svc.Social.SendLobbyAsync(lobbyId, body);
                 }
+                else
+                {
+                    throw new InvalidOperationException("Ya no estás en el lobby.");
+                }
             }
             else if (_chatFriend is not null)
             {
