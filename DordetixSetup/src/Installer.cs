@@ -606,7 +606,7 @@ namespace Dordetix.Setup
             }
             catch
             {
-                // Rollback happens only if the installed folder is empty of content and a backup
+                // Rollback happens only if the install folder is missing and a backup
                 // is there, so a good installation is never overwritten.
                 if (!Directory.Exists(dir) && Directory.Exists(previous))
                 {

@@ -66,7 +66,7 @@ namespace Dordetix.Setup
                 // Prefer the folder this executable runs from when it holds LorvaZo.exe;
                 // otherwise fall back to whatever installation is found, and report nothing to
                 // remove when neither exists.
-                string dir = File.Exists(Path.Combine(ownDir, "LorvaZo.exe"))
+                string dir = File.Exists(Path.Combine(ownDir, Places.ExeName))
                     ? ownDir : Installer.FindExisting(places)?.Dir;
                 if (dir == null)
                 {
@@ -131,11 +131,11 @@ namespace Dordetix.Setup
                 // Existing shortcut and autostart entries become the defaults, so reinstalling
                 // keeps the user's earlier choices; a registry read failure just leaves Autostart
                 // unset.
-                options.DesktopShortcut = File.Exists(Path.Combine(places.DesktopDir, "LorvaZo.lnk"));
+                options.DesktopShortcut = File.Exists(Path.Combine(places.DesktopDir, Places.ShortcutName));
                 try
                 {
-                    using (var r = places.OpenUser(@"Software\Microsoft\Windows\CurrentVersion\Run", false))
-                        options.Autostart = r?.GetValue("LorvaZo") is string;
+                    using (var r = places.OpenUser(Places.RunKey, false))
+                        options.Autostart = r?.GetValue(Places.RunValue) is string;
                 }
                 catch { }
             }
@@ -174,7 +174,7 @@ namespace Dordetix.Setup
                 var outcome = Installer.Install(places, options, (_, __) => { });
                 if (Flag("abrir"))
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                        Path.Combine(outcome.Dir, "LorvaZo.exe")) { UseShellExecute = true });
+                        Path.Combine(outcome.Dir, Places.ExeName)) { UseShellExecute = true });
                 return 0;
             }
 

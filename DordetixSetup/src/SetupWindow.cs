@@ -312,9 +312,9 @@ internal sealed class SetupWindow : Window
 
             // Aparece la imagen que no se está viendo y la otra se desvanece: el
             // zoom corre para cada una sin parar en el cambio.
-            bool fromRight = _artB.Opacity < 0.5;
-            var incoming = fromRight ? _artB : _artA;
-            var outgoing = fromRight ? _artA : _artB;
+            bool incomingIsB = _artB.Opacity < 0.5;
+            var incoming = incomingIsB ? _artB : _artA;
+            var outgoing = incomingIsB ? _artA : _artB;
 
             incoming.Source = _art[_artIndex];
             // The zoom starts again on the incoming image only. The outgoing one keeps its 9 s
@@ -597,8 +597,7 @@ internal sealed class SetupWindow : Window
 
         try
         {
-            // Copied into locals so the lambda run by Installer.RunAsync captures these values
-            // rather than the window itself.
+            // Copied into locals that the lambda run by Installer.RunAsync reads on the worker.
             var places = _places;
             var options = Options;
             _outcome = await Installer.RunAsync(() => Installer.Install(places, options, Report));
@@ -639,7 +638,7 @@ internal sealed class SetupWindow : Window
 
         // Checks the desktop for the shortcut file itself rather than the option, so the note
         // reflects what is really there.
-        bool shortcut = File.Exists(Path.Combine(_places.DesktopDir, "LorvaZo.lnk"));
+        bool shortcut = File.Exists(Path.Combine(_places.DesktopDir, Places.ShortcutName));
         _note.Text = "Lo encontrás en el menú Inicio" + (shortcut ? " y en el escritorio" : "") + ".";
         Arrange(false);
     }
@@ -664,9 +663,8 @@ internal sealed class SetupWindow : Window
     {
         try
         {
-            // Falls back to the chosen InstallDir when no outcome is recorded, which happens in
-            // update mode where no outcome was set.
-            var exe = Path.Combine(_outcome?.Dir ?? Options.InstallDir, "LorvaZo.exe");
+            // Falls back to the chosen InstallDir when no outcome is recorded.
+            var exe = Path.Combine(_outcome?.Dir ?? Options.InstallDir, Places.ExeName);
             Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(exe) });
         }
         catch (Exception e)
@@ -708,8 +706,8 @@ internal sealed class SetupWindow : Window
             var dir = _uninstallDir!;
             // Read once at the start, so a later change to the toggle does not affect a run
             // already under way.
-            var data = _removeData;
-            await Installer.RunAsync(() => { Installer.Uninstall(places, dir, data, Report); return true; });
+            var removeData = _removeData;
+            await Installer.RunAsync(() => { Installer.Uninstall(places, dir, removeData, Report); return true; });
             _busy = false;
             ShowUninstalled();
         }
