@@ -395,8 +395,8 @@ internal static class Capture
         await Svc.JoinCallAsync();
         // This is the same threshold as the capture run, but here a timeout is recorded as a
         // failed check instead of being ignored.
-        var conece = await Until(() => Svc.Voice.Snapshot().Connected >= Math.Min(2, Bots.Count), 30);
-        Verify(conece, $"la llamada conecta con los otros {Bots.Count}");
+        var connected = await Until(() => Svc.Voice.Snapshot().Connected >= Math.Min(2, Bots.Count), 30);
+        Verify(connected, $"la llamada conecta con los otros {Bots.Count}");
 
         // El hud ya corre aparte: aparece y se arma con lo que su sonda le confirma,
         // así que no se lo crea acá ni se lo muestra a la fuerza.
@@ -443,7 +443,7 @@ internal static class Capture
         // These bits are the Win32 extended styles WS_EX_TOPMOST (0x8), WS_EX_TRANSPARENT (0x20)
         // and WS_EX_NOACTIVATE (0x08000000). All three must be set for the strip to stay on top,
         // let clicks through and never take focus.
-        Verify((ex & 0x8) != 0 && (ex & 0x20) != 0 && (ex & 0x08000000) != 0,
+        Verify((ex & Native.WS_EX_TOPMOST) != 0 && (ex & Native.WS_EX_TRANSPARENT) != 0 && (ex & Native.WS_EX_NOACTIVATE) != 0,
             "la tira no toma el foco y es transparente a los clics");
 
         // Un clic apuntado a la tira lo tiene que recibir la ventana de debajo.

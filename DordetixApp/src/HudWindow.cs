@@ -79,14 +79,14 @@ namespace Dordetix.App
             Content = _card;
 
             var screen = SystemParameters.WorkArea;
-            var posXY = Svc.Settings.Overlay;
+            var overlay = Svc.Settings.Overlay;
             // A saved position is used only if it still falls inside the work area, allowing 40 px
             // past the left edge and requiring 60 px from the right; otherwise the strip sits 20
             // px from the left.
-            Left = posXY.X.HasValue && posXY.X.Value >= screen.Left - 40 && posXY.X.Value < screen.Right - 60 ? posXY.X.Value : screen.Left + 20;
+            Left = overlay.X.HasValue && overlay.X.Value >= screen.Left - 40 && overlay.X.Value < screen.Right - 60 ? overlay.X.Value : screen.Left + 20;
             // The same check vertically: up to 20 px above the top and at least 60 px from the
             // bottom, else 90 px below the top.
-            Top = posXY.Y.HasValue && posXY.Y.Value >= screen.Top - 20 && posXY.Y.Value < screen.Bottom - 60 ? posXY.Y.Value : screen.Top + 90;
+            Top = overlay.Y.HasValue && overlay.Y.Value >= screen.Top - 20 && overlay.Y.Value < screen.Bottom - 60 ? overlay.Y.Value : screen.Top + 90;
 
             PreviewKeyDown += (s, e) =>
             {
@@ -227,13 +227,11 @@ namespace Dordetix.App
 
             if (Interactive && !p.IsSelf)
             {
-                // Copy captured by the slider handlers, so they always refer to this row's peer.
-                var peer = p;
                 // The range is 0 to 2, so a peer can be set up to twice the base volume.
                 var slider = new Slider { Minimum = 0, Maximum = 2, Value = p.Volume, Width = 126, VerticalAlignment = VerticalAlignment.Center, ToolTip = "Volumen de " + p.Name };
                 System.Windows.Automation.AutomationProperties.SetName(slider, "Volumen de " + p.Name);
                 // Solo aplica en vivo; el archivo se escribe al soltar el deslizador.
-                slider.ValueChanged += (s, e) => Svc.Voice.SetPeerVolume(peer.UserId, e.NewValue);
+                slider.ValueChanged += (s, e) => Svc.Voice.SetPeerVolume(p.UserId, e.NewValue);
                 slider.LostMouseCapture += (s, e) => Svc.Settings.Save();
                 slider.LostKeyboardFocus += (s, e) => Svc.Settings.Save();
                 row.Root.Children.Add(Ui.At(slider, 2, 0));

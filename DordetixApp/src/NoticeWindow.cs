@@ -26,7 +26,7 @@ namespace Dordetix.App
                     Ui.M(Ui.Col(_title, Ui.M(_text, 0, 3, 0, 0)), 12, 0, 0, 0)),
             };
             Content = card;
-            ((StackPanel)((Border)Content).Child).Children[1].SetValue(FrameworkElement.WidthProperty, 236d);
+            ((StackPanel)card.Child).Children[1].SetValue(FrameworkElement.WidthProperty, 236d);
 
             // Each notice hides itself 5.5 seconds after its last show.
             _timer.Tick += (s, e) => { _timer.Stop(); Hide(); };

@@ -37,10 +37,10 @@ namespace Dordetix.App
             _source?.AddHook(Hook);
 
             var o = Svc.Settings.Overlay;
-            bool a = Register(HotkeyToggle, o.ToggleHotkey);
-            bool b = Register(HotkeyMute, o.MuteHotkey);
-            HotkeysReady = a && b;
-            if (!HotkeysReady) Log.Warn("Overlay: algún atajo global ya lo usa otro programa (" + o.ToggleHotkey + ": " + a + ", " + o.MuteHotkey + ": " + b + ").");
+            bool toggleOk = Register(HotkeyToggle, o.ToggleHotkey);
+            bool muteOk = Register(HotkeyMute, o.MuteHotkey);
+            HotkeysReady = toggleOk && muteOk;
+            if (!HotkeysReady) Log.Warn("Overlay: algún atajo global ya lo usa otro programa (" + o.ToggleHotkey + ": " + toggleOk + ", " + o.MuteHotkey + ": " + muteOk + ").");
         }
 
         bool Register(int id, string text)

@@ -82,8 +82,8 @@ internal static class Program
 
         // Una copia que llega después le pasa sus argumentos a esta ventana.
         ListenForOtherInstances(scope, window);
-        if (Arg("capturar") is { } cap) Capture.Start(window, cap);
-        else if (Arg("qa-encima") is { } qe) Capture.StartOnScreen(window, qe);
+        if (Arg("capturar") is { } captureDir) Capture.Start(window, captureDir);
+        else if (Arg("qa-encima") is { } onScreenDir) Capture.StartOnScreen(window, onScreenDir);
         else if (! Flag("oculto")) window.Show();
         window.HandleArguments(args);
 

@@ -45,9 +45,9 @@ internal sealed class Tray : System.IDisposable
     public void Refresh()
     {
         // Voice may be null, which counts as no call. Muted is read only while a call is active.
-        var voice = Svc.Voice is { Active: true };
-        var muted = voice && Svc.Voice!.Muted;
-        var key = voice + "|" + muted;
+        var inCall = Svc.Voice is { Active: true };
+        var muted = inCall && Svc.Voice!.Muted;
+        var key = inCall + "|" + muted;
         // The menu is rebuilt only when the call or mute state changes. A key like "True|False" is
         // compared with the last one built, and it starts empty so the first call always builds.
         if (key == _key) return;
@@ -56,7 +56,7 @@ internal sealed class Tray : System.IDisposable
         var menu = new ContextMenuStrip();
         menu.Items.Add("Abrir LorvaZo", null, (_, _) => _window.BringToFront());
 
-        if (voice)
+        if (inCall)
         {
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add(muted ? "Activar el micrófono" : "Silenciar el micrófono", null,
@@ -74,7 +74,7 @@ internal sealed class Tray : System.IDisposable
         _icon.ContextMenuStrip = menu;
         old?.Dispose();
 
-        _icon.Text = voice
+        _icon.Text = inCall
             ? "LorvaZo, en llamada" + (muted ? " (micrófono apagado)" : "")
             : "LorvaZo";
     }
