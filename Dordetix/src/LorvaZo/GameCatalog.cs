@@ -34,7 +34,7 @@ namespace LorvaZo
             // N5" gives 5 and "1.6.0" gives none.
             var match = Regex.Match(text, @"^[vV]?\d+(?:\.\d+)*[^\d.].*?(\d{1,6})\)?\s*$");
             int value;
-            return match.Success && int.TryParse(match.Groups[1].Value, out value) ? value : (int?)null;
+            return match.Success && int.TryParse(match.Groups[1].Value, out value) ? value : null;
         }
 
         public bool Known { get { return Numbers.Length > 0; } }

@@ -143,10 +143,8 @@ public sealed class GameLibrary(Settings settings, IInstalledPrograms? programs 
                     // Manifests over 64 KiB are skipped without being parsed.
                     if (new FileInfo(manifest).Length > 65536) continue;
                     var m = Json.Read<ManagedManifest>(File.ReadAllText(manifest, Encoding.UTF8));
-                    // El ejecutable es una ruta relativa: que no pueda escaparse.
                     if (m is null || m.Id.Length == 0) continue;
-                    // Rejecting ".." and rooted paths keeps the executable inside the game's
-                    // folder.
+                    // El ejecutable es una ruta relativa: que no pueda escaparse.
                     if (m.Executable.Contains("..") || Path.IsPathRooted(m.Executable)) continue;
                     var exe = Path.Combine(dir, m.Executable);
                     if (!File.Exists(exe)) continue;
@@ -298,12 +296,12 @@ public sealed class GameLibrary(Settings settings, IInstalledPrograms? programs 
 
     public void Launch(GameState state)
     {
-        var i = state.Installed ?? throw new InvalidOperationException("El juego no está instalado.");
-        if (!File.Exists(i.Executable))
+        var installed = state.Installed ?? throw new InvalidOperationException("El juego no está instalado.");
+        if (!File.Exists(installed.Executable))
             throw new InvalidOperationException("No encontramos el ejecutable. Reinstalá el juego.");
-        var p = Process.Start(new ProcessStartInfo(i.Executable)
+        var p = Process.Start(new ProcessStartInfo(installed.Executable)
         {
-            WorkingDirectory = i.Directory,
+            WorkingDirectory = installed.Directory,
             UseShellExecute = true
         });
         if (p is not null)
@@ -428,8 +426,7 @@ public sealed class GameLibrary(Settings settings, IInstalledPrograms? programs 
     private static string? FindNested(Game g, string root)
     {
         // Looks only one level deep, and only in the first 8 subfolders.
-        var dirs = Directory.GetDirectories(root).Take(8);
-        foreach (var d in dirs)
+        foreach (var d in Directory.GetDirectories(root).Take(8))
         {
             var exe = FindExecutable(g, d, null);
             if (exe != null) return exe;

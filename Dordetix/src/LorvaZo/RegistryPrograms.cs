@@ -17,7 +17,7 @@ public sealed class UninstallEntry
 /// <summary>El "Desinstalar un programa" de Windows: las dos colmenas donde se inscriben los instaladores.</summary>
 public sealed class RegistryPrograms : IInstalledPrograms
 {
-	const string Path = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
+	const string UninstallRoot = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
 
 	public List<UninstallEntry> Read()
 	{
@@ -30,7 +30,7 @@ public sealed class RegistryPrograms : IInstalledPrograms
 			try
 			{
 				using var root = RegistryKey.OpenBaseKey(hive, view);
-				using var keys = root.OpenSubKey(Path);
+				using var keys = root.OpenSubKey(UninstallRoot);
 				// A hive without the Uninstall key is skipped.
 				if(keys == null) continue;
 				foreach(var name in keys.GetSubKeyNames())
