@@ -70,8 +70,7 @@ public sealed class DownloadManager
         lock (_gate) {
             // Artifacts are matched by hash among unfinished items, so enqueuing the same file
             // twice returns the existing entry. A paused or failed entry is put back in the queue.
-            var dup = _items.FirstOrDefault(i => i.Artifact.Sha256 == artifact.Sha256 && i.Status != DownloadStatus.Done);
-            if (dup is { } existing) {
+            if (_items.FirstOrDefault(i => i.Artifact.Sha256 == artifact.Sha256 && i.Status != DownloadStatus.Done) is { } existing) {
                 if (existing.Status is DownloadStatus.Paused or DownloadStatus.Failed) {
                     existing.Status = DownloadStatus.Queued;
                     existing.Message = "En cola";
@@ -235,8 +234,7 @@ public sealed class DownloadManager
     private async Task<string> DownloadAsync(DownloadItem item, CancellationToken ct)
     {
         var artifact = item.Artifact;
-        // Checked again here because an item can reach the queue through Resume without passing
-        // Enqueue.
+        // Checked again here, since an item's Artifact can be set after Enqueue.
         if (!artifact.Verifiable) throw new InvalidOperationException("Descarga no autorizada.");
         var dir = AppPaths.DownloadDir;
         var target = Path.Combine(dir, artifact.Filename);

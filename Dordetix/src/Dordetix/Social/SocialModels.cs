@@ -18,7 +18,7 @@ public sealed class Friend
     /// <summary>
     /// Empty once the friendship is accepted.
     /// </summary>
-    public string Direction { get; set; } = ""; // "in"/"out" while the request is pending
+    public string Direction { get; set; } = ""; // "incoming"/"outgoing" while the request is pending
 
     public static Friend From(JsonNode n) => new()
     {

@@ -111,16 +111,16 @@ namespace Dordetix.Social
             SocialState next;
             try
             {
-                var JSON = await _hub.GetAsync("social/state", auth: true, ct: ct).ConfigureAwait(false);
+                var reply = await _hub.GetAsync("social/state", auth: true, ct: ct).ConfigureAwait(false);
                 next = new SocialState
                 {
-                    Me = Friend.From(Json.Get(JSON, "me") ?? new JsonObject()),
-                    Friends = Json.Items(JSON, "friends").Select(Friend.From)
+                    Me = Friend.From(Json.Get(reply, "me") ?? new JsonObject()),
+                    Friends = Json.Items(reply, "friends").Select(Friend.From)
                         .OrderByDescending(f => f.Online).ThenBy(f => f.Name, StringComparer.CurrentCultureIgnoreCase).ToList(),
-                    Requests = Json.Items(JSON, "requests").Select(Friend.From).ToList(),
-                    Lobby = Lobby.From(Json.Get(JSON, "lobby")),
-                    Blocked = Json.Items(JSON, "blocks").Select(Friend.From).ToList(),
-                    Invites = Json.Items(JSON, "invites").Select(i => new LobbyInvite
+                    Requests = Json.Items(reply, "requests").Select(Friend.From).ToList(),
+                    Lobby = Lobby.From(Json.Get(reply, "lobby")),
+                    Blocked = Json.Items(reply, "blocks").Select(Friend.From).ToList(),
+                    Invites = Json.Items(reply, "invites").Select(i => new LobbyInvite
                     {
                         LobbyId = Json.Str(i, "id") ?? "",
                         Name = Json.Str(i, "name") ?? "Lobby",
@@ -177,7 +177,7 @@ namespace Dordetix.Social
             catch { }
         }
 
-        private async Task Do(string route, object body)
+        private async Task PostAndRefreshAsync(string route, object body)
         {
             await _hub.PostAsync("social/" + route, body, auth: true).ConfigureAwait(false);
             // The action has already succeeded once the post returns; a failed refresh afterward
@@ -188,31 +188,31 @@ namespace Dordetix.Social
 
         public async Task<List<Friend>> SearchAsync(string text)
         {
-            var JSON = await _hub.GetAsync("social/search?q=" + Uri.EscapeDataString(text.Trim()), auth: true).ConfigureAwait(false);
-            return Json.Items(JSON, "players").Select(Friend.From).ToList();
+            var reply = await _hub.GetAsync("social/search?q=" + Uri.EscapeDataString(text.Trim()), auth: true).ConfigureAwait(false);
+            return Json.Items(reply, "players").Select(Friend.From).ToList();
         }
 
-        public Task RequestFriendAsync(string id) { return Do("friends/request", new { to = id }); }
-        public Task RespondFriendAsync(string id, bool accept) { return Do("friends/respond", new { from = id, accept }); }
-        public Task RemoveFriendAsync(string id) { return Do("friends/remove", new { to = id }); }
-        public Task BlockAsync(string id, bool blocked) { return Do("block", new { to = id, blocked }); }
+        public Task RequestFriendAsync(string id) { return PostAndRefreshAsync("friends/request", new { to = id }); }
+        public Task RespondFriendAsync(string id, bool accept) { return PostAndRefreshAsync("friends/respond", new { from = id, accept }); }
+        public Task RemoveFriendAsync(string id) { return PostAndRefreshAsync("friends/remove", new { to = id }); }
+        public Task BlockAsync(string id, bool blocked) { return PostAndRefreshAsync("block", new { to = id, blocked }); }
 
         public async Task<List<ChatMessage>> MessagesAsync(string friendId, long? after = null)
         {
-            var JSON = await _hub.GetAsync("social/messages?friend=" + Uri.EscapeDataString(friendId) +
+            var reply = await _hub.GetAsync("social/messages?friend=" + Uri.EscapeDataString(friendId) +
                 (after.HasValue ? "&after=" + after.Value : ""), auth: true).ConfigureAwait(false);
-            return Json.Items(JSON, "messages").Select(ChatMessage.From).ToList();
+            return Json.Items(reply, "messages").Select(ChatMessage.From).ToList();
         }
 
         public async Task<ChatMessage> SendAsync(string friendId, string body)
         {
-            var JSON = await _hub.PostAsync("social/messages", new
+            var reply = await _hub.PostAsync("social/messages", new
             {
                 to = friendId,
                 body = body.Trim(),
                 nonce = Text.RandomSecret()
             }, auth: true).ConfigureAwait(false);
-            return ChatMessage.From(Json.Get(JSON, "message") ?? new JsonObject());
+            return ChatMessage.From(Json.Get(reply, "message") ?? new JsonObject());
         }
 
         public async Task MarkReadAsync(string friendId, long upto)
@@ -230,30 +230,30 @@ namespace Dordetix.Social
 
         public async Task<List<ChatMessage>> LobbyMessagesAsync(string lobbyId, long? after = null)
         {
-            var JSON = await _hub.GetAsync("social/lobbies/messages?lobby=" + Uri.EscapeDataString(lobbyId) +
+            var reply = await _hub.GetAsync("social/lobbies/messages?lobby=" + Uri.EscapeDataString(lobbyId) +
                 (after.HasValue ? "&after=" + after.Value : ""), auth: true).ConfigureAwait(false);
-            return Json.Items(JSON, "messages").Select(ChatMessage.From).ToList();
+            return Json.Items(reply, "messages").Select(ChatMessage.From).ToList();
         }
 
         public async Task<ChatMessage> SendLobbyAsync(string lobbyId, string body)
         {
-            var JSON = await _hub.PostAsync("social/lobbies/messages", new
+            var reply = await _hub.PostAsync("social/lobbies/messages", new
             {
                 lobby = lobbyId,
                 body = body.Trim(),
                 nonce = Text.RandomSecret()
             }, auth: true).ConfigureAwait(false);
-            return ChatMessage.From(Json.Get(JSON, "message") ?? new JsonObject());
+            return ChatMessage.From(Json.Get(reply, "message") ?? new JsonObject());
         }
 
         public Task CreateLobbyAsync(string name, string game, IEnumerable<string> invite)
         {
-            return Do("lobbies/create", new { name, game, invite = invite.ToArray() });
+            return PostAndRefreshAsync("lobbies/create", new { name, game, invite = invite.ToArray() });
         }
 
-        public Task InviteAsync(string lobbyId, string friendId) { return Do("lobbies/invite", new { lobby = lobbyId, to = friendId }); }
-        public Task RespondInviteAsync(string lobbyId, bool accept) { return Do("lobbies/respond", new { lobby = lobbyId, accept }); }
-        public Task LeaveLobbyAsync(string lobbyId) { return Do("lobbies/leave", new { lobby = lobbyId }); }
+        public Task InviteAsync(string lobbyId, string friendId) { return PostAndRefreshAsync("lobbies/invite", new { lobby = lobbyId, to = friendId }); }
+        public Task RespondInviteAsync(string lobbyId, bool accept) { return PostAndRefreshAsync("lobbies/respond", new { lobby = lobbyId, accept }); }
+        public Task LeaveLobbyAsync(string lobbyId) { return PostAndRefreshAsync("lobbies/leave", new { lobby = lobbyId }); }
 
         public void Dispose()
         {

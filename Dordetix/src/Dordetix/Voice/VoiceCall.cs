@@ -18,7 +18,7 @@ namespace Dordetix.Voice;
 public sealed class VoiceCall : IDisposable
 {
     /// <summary>
-    /// Monotonic time source for heartbeat, credential-refresh and retry timing; wall-clock changes
+    /// Monotonic time source for heartbeat and credential-refresh timing; wall-clock changes
     /// can't stretch or shrink these intervals.
     /// </summary>
     static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
@@ -81,8 +81,8 @@ public sealed class VoiceCall : IDisposable
         AudioEngine audio = null;
         try
         {
-            JsonNode answer = await _hub.PostAsync("social/voice/join", new { lobby = lobbyId, replace }).ConfigureAwait(false);
-            mine = Json.Str(answer, "peer");
+            JsonNode reply = await _hub.PostAsync("social/voice/join", new { lobby = lobbyId, replace }).ConfigureAwait(false);
+            mine = Json.Str(reply, "peer");
             if (!Text.IsSecret(mine)) throw new HubException(0, "El servidor no abrió la llamada.");
 
             JsonNode ice = await _hub.GetAsync("social/voice/ice?peer=" + Uri.EscapeDataString(mine)).ConfigureAwait(false);
@@ -120,7 +120,7 @@ public sealed class VoiceCall : IDisposable
             }
             // Must come after Active and _audio are set, because ApplyLobby returns early
             // otherwise and no links would be built.
-            ApplyLobby(Json.Get(answer, "lobby")); // builds the links to the peers already in the lobby
+            ApplyLobby(Json.Get(reply, "lobby")); // builds the links to the peers already in the lobby
             SetMessage(null);
             // The loop starts last, so it never runs against a call that failed partway through
             // setup.
@@ -263,7 +263,7 @@ public sealed class VoiceCall : IDisposable
             return snap;
         }
 
-        int connected = 0, friends = 0;
+        int connected = 0, others = 0;
         foreach (VoicePeerState peer in _roster)
         {
             // Copies each row so the UI never holds the live roster entries.
@@ -276,7 +276,7 @@ public sealed class VoiceCall : IDisposable
             }
             else
             {
-                friends++;
+                others++;
                 if (_links.TryGetValue(peer.PeerId, out PeerLink link))
                 {
                     row.Connected = link.Connected;
@@ -293,7 +293,7 @@ public sealed class VoiceCall : IDisposable
         // still connecting.
         snap.Message = _message != ""
             ? _message
-            : friends == 0 ? "Solo en voz · invitá a un amigo"
+            : others == 0 ? "Solo en voz · invitá a un amigo"
             : connected > 0 ? "En llamada" : "Conectando audio…";
         return snap;
     }
@@ -359,7 +359,7 @@ public sealed class VoiceCall : IDisposable
                     lastHeartbeat = Clock.ElapsedMilliseconds;
                 }
 
-                JsonNode answer = await _hub.GetAsync("social/voice/poll?peer=" + Uri.EscapeDataString(peer) + "&after=" + _cursor, true, ct).ConfigureAwait(false);
+                JsonNode reply = await _hub.GetAsync("social/voice/poll?peer=" + Uri.EscapeDataString(peer) + "&after=" + _cursor, true, ct).ConfigureAwait(false);
                 if (ct.IsCancellationRequested) break;
                 // Any successful poll resets the failure count, so only 5 failures in a row end
                 // the call.
@@ -367,9 +367,9 @@ public sealed class VoiceCall : IDisposable
 
                 // A reply without a cursor keeps the old one, so signals that were already
                 // delivered are not requested again.
-                _cursor = Json.Long(answer, "cursor") ?? _cursor;
-                ApplyLobby(Json.Get(answer, "lobby"));
-                foreach (JsonNode signal in Json.Items(answer, "signals"))
+                _cursor = Json.Long(reply, "cursor") ?? _cursor;
+                ApplyLobby(Json.Get(reply, "lobby"));
+                foreach (JsonNode signal in Json.Items(reply, "signals"))
                 {
                     try { await ReceiveAsync(signal).ConfigureAwait(false); }
                     catch (Exception e) { Log.Warn("Voz: señal descartada: " + e.Message); }
@@ -377,8 +377,8 @@ public sealed class VoiceCall : IDisposable
 
                 await TendLinksAsync().ConfigureAwait(false);
 
-                // ICE credentials are short-lived. Refresh them periodically and apply them to the live
-                // connections, so a call that outlives its credentials keeps working.
+                // ICE credentials are short-lived. Refresh them periodically and hand them to every
+                // link, which uses them from its next (re)connection.
                 if (Clock.ElapsedMilliseconds - configuredAt > 50 * 60 * 1000)
                 {
                     JsonNode ice = await _hub.GetAsync("social/voice/ice?peer=" + Uri.EscapeDataString(peer), true, ct).ConfigureAwait(false);

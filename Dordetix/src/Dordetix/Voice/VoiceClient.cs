@@ -193,8 +193,8 @@ namespace Dordetix.Voice
                     _lost = 0;
                 }
                 long first = First();
-                // _next is realigned when it has fallen behind the queue, or when it is more than
-                // 50 packets short of the first key.
+                // _next is realigned when the queue holds a packet older than it, or when it is more
+                // than 50 packets short of the first key.
                 if (first < _next || first > _next + 50) _next = first; // resync tras un bache
                 if (_packets.Count > _target + 8) // deriva: alcanzar al emisor sin cortar el audio
                 {
@@ -233,12 +233,12 @@ namespace Dordetix.Voice
     {
         private const int MaxFrame = 5760; // 120 ms a 48 kHz
         private readonly JitterBuffer _jitter = new JitterBuffer();
-        private readonly IOpusDecoder _decoder = OpusCodecFactory.CreateDecoder(48000, 1);
+        private readonly IOpusDecoder _decoder = OpusCodecFactory.CreateDecoder(AudioEngine.SampleRate, 1);
         private readonly short[] _decoded = new short[MaxFrame];
         private float[] _pcm = new float[MaxFrame * 2];
-        private int _count;
+        private int _buffered;
         private long _speakingUntil;
-        private long _packets;
+        private long _packetsReceived;
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
 
         public string PeerId { get; }
@@ -248,7 +248,7 @@ namespace Dordetix.Voice
 
         public PeerAudio(string peerId, string userId) { PeerId = peerId; UserId = userId; }
 
-        public long PacketsReceived { get { return Interlocked.Read(ref _packets); } }
+        public long PacketsReceived { get { return Interlocked.Read(ref _packetsReceived); } }
         public bool Speaking { get { return Clock.ElapsedMilliseconds < Interlocked.Read(ref _speakingUntil); } }
         /// <summary>
         /// Assumes 20 ms frames.
@@ -261,18 +261,18 @@ namespace Dordetix.Voice
             // Empty payloads and payloads over 1500 bytes are dropped before counting, so
             // PacketsReceived excludes them.
             if (payload == null || payload.Length == 0 || payload.Length > 1500) return;
-            Interlocked.Increment(ref _packets);
+            Interlocked.Increment(ref _packetsReceived);
             _jitter.Push(sequence, timestamp, payload);
         }
 
         /// <summary>Rellena <paramref name="destination"/> con <paramref name="count"/> muestras reproducidas.</summary>
         internal void Read(float[] destination, int count)
         {
-            while (_count < count) DecodeNext();
+            while (_buffered < count) DecodeNext();
             Array.Copy(_pcm, destination, count);
-            _count -= count;
+            _buffered -= count;
             // Unread samples are shifted to the front for the next Read.
-            if (_count > 0) Array.Copy(_pcm, count, _pcm, 0, _count);
+            if (_buffered > 0) Array.Copy(_pcm, count, _pcm, 0, _buffered);
             double db = Dsp.ToDb(Dsp.Rms(destination, count));
             LevelDb = db;
             // Speaking stays true for 320 ms after the last read above -50 dB, which bridges short
@@ -290,20 +290,20 @@ namespace Dordetix.Voice
                 {
                     case FrameKind.Normal: n = _decoder.Decode(payload.AsSpan(), _decoded.AsSpan(), MaxFrame, false); break;
                     // FEC and PLC each produce one 20 ms frame: 960 samples at 48 kHz.
-                    case FrameKind.Fec: n = _decoder.Decode(payload.AsSpan(), _decoded.AsSpan(0, 960), 960, true); break;
-                    case FrameKind.Plc: n = _decoder.Decode(ReadOnlySpan<byte>.Empty, _decoded.AsSpan(0, 960), 960, false); break;
+                    case FrameKind.Fec: n = _decoder.Decode(payload.AsSpan(), _decoded.AsSpan(0, AudioEngine.FrameSamples), AudioEngine.FrameSamples, true); break;
+                    case FrameKind.Plc: n = _decoder.Decode(ReadOnlySpan<byte>.Empty, _decoded.AsSpan(0, AudioEngine.FrameSamples), AudioEngine.FrameSamples, false); break;
                 }
             }
             catch (Exception) { n = 0; try { _decoder.ResetState(); } catch { } }
             // Silence, a failure or an out-of-range count becomes 20 ms of zeros. This guarantees
             // that the Read loop always makes progress.
             if (kind == FrameKind.Silence || n <= 0 || n > MaxFrame) // Silence o fallo puntual
-            { n = 960; Array.Clear(_decoded, 0, n); }
+            { n = AudioEngine.FrameSamples; Array.Clear(_decoded, 0, n); }
             // The buffer is grown to twice the needed size to limit repeated resizing.
-            if (_count + n > _pcm.Length) Array.Resize(ref _pcm, (_count + n) * 2);
+            if (_buffered + n > _pcm.Length) Array.Resize(ref _pcm, (_buffered + n) * 2);
             // 16-bit samples are scaled into the range [-1, 1).
-            for (int i = 0; i < n; i++) _pcm[_count + i] = _decoded[i] / 32768f;
-            _count += n;
+            for (int i = 0; i < n; i++) _pcm[_buffered + i] = _decoded[i] / 32768f;
+            _buffered += n;
         }
     }
 
