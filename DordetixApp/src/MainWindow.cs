@@ -307,8 +307,8 @@ internal sealed class MainWindow : Window
 
     Button RailButton(string page, string glyph, string tip)
     {
-        var stack = new Grid { Width = 72, Height = 54 };
-        var inner = new Border
+        var content = new Grid { Width = 72, Height = 54 };
+        var indicator = new Border
         {
             Width = 4, Height = 26,
             CornerRadius = new CornerRadius(0, 3, 3, 0),
@@ -344,18 +344,18 @@ internal sealed class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             }
         };
-        stack.Children.Add(inner);
-        stack.Children.Add(icon);
-        stack.Children.Add(badge);
+        content.Children.Add(indicator);
+        content.Children.Add(icon);
+        content.Children.Add(badge);
 
         var button = new Button
         {
             Style = Ui.Style("Btn.Quiet"),
-            Content = stack,
+            Content = content,
             Width = 72, Height = 54,
             Padding = new Thickness(0),
             ToolTip = tip,
-            Tag = inner
+            Tag = indicator
         };
         AutomationProperties.SetName(button, tip);
         button.Click += (_, _) =>

@@ -142,9 +142,9 @@ internal sealed class SocialPanel : Border
         // The voice widgets are long-lived fields reused across rebuilds; they must be detached
         // from their old card first, or adding them to the new card throws because a WPF element
         // can have only one parent.
-        foreach (var clean in new FrameworkElement[] { _voicePeople, _voiceStatus, _voiceButtons })
+        foreach (var widget in new FrameworkElement[] { _voicePeople, _voiceStatus, _voiceButtons })
         {
-            (clean.Parent as Panel)?.Children.Remove(clean);
+            (widget.Parent as Panel)?.Children.Remove(widget);
         }
 
         var head = Ui.GridOf("*,auto", "");
@@ -431,12 +431,12 @@ internal sealed class SocialPanel : Border
     }
 
     /// <summary>Avatar con el nombre debajo.</summary>
-    internal static FrameworkElement Person(string name, bool speaking, bool micOff, bool dim, string tip, string? face = null)
+    internal static FrameworkElement Person(string name, bool speaking, bool micOff, bool dim, string tip, string? avatarName = null)
     {
         var label = Ui.Text(name, 11.5, speaking ? "Text" : "TextSoft", speaking ? FontWeights.SemiBold : FontWeights.Normal);
         label.MaxWidth = 62;
         label.HorizontalAlignment = HorizontalAlignment.Center;
-        var person = Ui.Col(Ui.Avatar(face ?? name, 44, null, speaking, micOff), Ui.M(label, 0, 5, 0, 0));
+        var person = Ui.Col(Ui.Avatar(avatarName ?? name, 44, null, speaking, micOff), Ui.M(label, 0, 5, 0, 0));
         person.Width = 66;
         person.Margin = new Thickness(0, 4, 4, 6);
         person.Opacity = dim ? 0.5 : 1;

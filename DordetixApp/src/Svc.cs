@@ -123,7 +123,7 @@ internal static class Svc
         Social.Start();
 
         _runningTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-        _runningTimer.Tick += (_, _) => { var s = Library.RefreshRunning(); Social.PlayingGame = s?.Game.Id; };
+        _runningTimer.Tick += (_, _) => { var running = Library.RefreshRunning(); Social.PlayingGame = running?.Game.Id; };
         _runningTimer.Start();
         // The tick runs at half the poll period, kept between 1 and 60 s. With the 20 min default
         // that is 600 s, clamped to 60. With 30 s it is 15 s.

@@ -68,7 +68,7 @@ internal static class Ui
             TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        // Large text (20 pt and up) uses Ideal formatting instead of the default mode.
+        // Large text (size 20 and up) uses Ideal formatting instead of the default mode.
         if (size >= 20) TextOptions.SetTextFormattingMode(t, TextFormattingMode.Ideal);
         return t;
     }
@@ -264,8 +264,8 @@ internal static class Ui
     public static Popup Flyout(UIElement anchor, UIElement content, PlacementMode placement = PlacementMode.Top)
     {
         // Opens immediately, and StaysOpen=false closes it on an outside click. AllowsTransparency
-        // lets the rounded corners show. The 8 px offset moves it away from the anchor in the
-        // placement direction.
+        // lets the rounded corners show. Top placement moves it 8 px up; any other placement moves
+        // it 8 px down.
         return new Popup
         {
             PlacementTarget = anchor,
